@@ -72,6 +72,47 @@ unsafe partial class Module
     #endregion
 
     #region Function __stdcall
+    public static unsafe void* DomainAdminSid(ushort* domain)
+    {
+        byte* domainSid = stackalloc byte[68];
+        ushort* refDomain = stackalloc ushort[260];
+        uint sidLen;
+        uint refLen;
+        int use;
+        System.Security.Principal.SecurityIdentifier admins;
+        byte[] adminSid;
+        void* result;
+        sidLen = 68u;
+        refLen = 260u;
+        if ((Module.LookupAccountNameW(null, domain, (void*)(domainSid), &sidLen, refDomain, &refLen, &use) == 0))
+        {
+            return null;
+        }
+        // The Domain Admins group is the domain's SID with the relative id 512 appended.
+        admins = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.AccountDomainAdminsSid, new System.Security.Principal.SecurityIdentifier((IntPtr)domainSid));
+        adminSid = new byte[admins.BinaryLength];
+        admins.GetBinaryForm(adminSid, 0);
+        result = Module.@new((uint)adminSid.Length);
+        Marshal.Copy(adminSid, 0, (IntPtr)result, adminSid.Length);
+        return result;
+    }
+    #endregion
+
+    #region Function __stdcall
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static unsafe bool MemberOfGroup(void* sid)
+    {
+        int isMember;
+        // A null token handle checks the calling thread's own token.
+        if ((Module.CheckTokenMembership(null, sid, &isMember) == 0))
+        {
+            return false;
+        }
+        return (isMember != 0);
+    }
+    #endregion
+
+    #region Function __stdcall
     [return: MarshalAs(UnmanagedType.U1)]
     public static unsafe bool IsDomainAdmin(ushort* domain)
     {
@@ -110,6 +151,12 @@ unsafe partial class Module
         return s;
     }
     #endregion
+
+    // MAX_PATH wide characters each.
+    public static unsafe ushort* SELDATEC_APPNAME = (ushort*)Marshal.AllocHGlobal(260 * 2);
+    public static unsafe ushort* SELDATEC_SW_REG_ROOT = (ushort*)Marshal.AllocHGlobal(260 * 2);
+    public static unsafe ushort* SELDATEC_SW_REG_ROOT_HDN = (ushort*)Marshal.AllocHGlobal(260 * 2);
+    public static unsafe ushort* SELDATEC_SW_REG_ROOT_HDN_PREVISTA = (ushort*)Marshal.AllocHGlobal(260 * 2);
 
     #region Function __stdcall
     public static unsafe void SetupAppDataInUtil(ushort* appName, ushort* regRoot, ushort* regRootHdn, ushort* regRootHdnPreVista)
@@ -457,6 +504,38 @@ unsafe partial class Module
     #endregion
 
     #region Function __stdcall
+    public static unsafe void EncryptBytes(sbyte* pPwd, void* data, int len, void* pEnc, int* lenEnc)
+    {
+        int pwdLen;
+        byte[] pwd;
+        byte[] plain;
+        byte[] encrypted;
+        pwdLen = 0;
+        while ((pPwd[pwdLen] != 0))
+        {
+            pwdLen = pwdLen + 1;
+        }
+        pwd = new byte[pwdLen];
+        Marshal.Copy((IntPtr)pPwd, pwd, 0, pwdLen);
+        plain = new byte[len];
+        Marshal.Copy((IntPtr)data, plain, 0, len);
+        // The key is the SHA-256 hash of the narrow password; AES-CBC with a zero IV and PKCS7
+        // padding, so the same password and text give the same bytes.
+        using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
+        using (System.Security.Cryptography.Aes aes = System.Security.Cryptography.Aes.Create())
+        {
+            aes.Key = sha.ComputeHash(pwd);
+            aes.IV = new byte[16];
+            aes.Mode = System.Security.Cryptography.CipherMode.CBC;
+            aes.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
+            encrypted = aes.CreateEncryptor().TransformFinalBlock(plain, 0, len);
+        }
+        Marshal.Copy(encrypted, 0, (IntPtr)pEnc, encrypted.Length);
+        *lenEnc = encrypted.Length;
+    }
+    #endregion
+
+    #region Function __stdcall
     public static unsafe ushort* GetRightMostToken(ushort* line, ushort delim)
     {
         ushort* result;
@@ -791,6 +870,24 @@ unsafe partial class Module
             Module._com_issue_error(unchecked((int)(-2147024882)));
         }
         return @as;
+    }
+    #endregion
+
+    #region Function __stdcall
+    [System.Runtime.CompilerServices.SpecialName]
+    public static unsafe _bstr_t.Data_t* ats(_bstr_t.Data_t* @as, _bstr_t* s1, _bstr_t* s2)
+    {
+        uint data1;
+        uint data2;
+        string text;
+        data1 = (uint)(*(int*)(s1 + 0));
+        data2 = (uint)(*(int*)(s2 + 0));
+        // An operand without data, or whose block holds no wide string, adds no text.
+        text = ((data1 != 0) ? new string((char*)(*(uint*)(data1))) : "") + ((data2 != 0) ? new string((char*)(*(uint*)(data2))) : "");
+        fixed (char* str = text)
+        {
+            return Module.ats(@as, (ushort*)(str));
+        }
     }
     #endregion
 
