@@ -547,13 +547,13 @@ unsafe partial class Module
         {
             do
             {
-                pos = pos - 1;
-                // Stops at the first character without testing it, so a delimiter in position 0 is
-                // never found and null is returned.
+                // The first character is tested before the search stops; with no delimiter null
+                // is returned.
                 if ((pos == line))
                 {
                     return result;
                 }
+                pos = pos - 1;
             }
             while ((*pos != delim));
         }
