@@ -1,0 +1,115 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
+using Xunit;
+
+public unsafe class BstrTests
+{
+    static string Text(_bstr_t* s)
+    {
+        return new string((char*)*(uint*)*(uint*)s);
+    }
+
+    static int RefCount(_bstr_t* s)
+    {
+        return *(int*)(*(uint*)s + 8);
+    }
+
+    [Fact]
+    public void BuildsSharesAppendsAndGivesANarrowCopy()
+    {
+        _bstr_t a, b, c;
+        fixed (byte* narrow = Encoding.ASCII.GetBytes("ab\0"))
+        fixed (char* wide = "cd")
+        {
+            Module.ata(&a, (sbyte*)narrow);
+            Module.ata(&b, (ushort*)wide);
+        }
+        Module.ata(&c, &a);
+        Assert.Equal(*(int*)&a, *(int*)&c);
+        Assert.Equal(2, RefCount(&a));
+
+        Module.atm(&c, &b);
+        Assert.Equal("abcd", Text(&c));
+        Assert.Equal("ab", Text(&a));
+        Assert.Equal(1, RefCount(&a));
+        sbyte* copy = Module.aua((_bstr_t.Data_t*)*(uint*)&c);
+        Assert.Equal("abcd", new string(copy));
+        Assert.True(copy == Module.aua((_bstr_t.Data_t*)*(uint*)&c));
+    }
+
+    [Fact]
+    public void AppendsOperandsThatHoldNoData()
+    {
+        _bstr_t empty, a;
+        *(int*)&empty = 0;
+        fixed (char* wide = "xy")
+        {
+            Module.ata(&a, (ushort*)wide);
+        }
+        Module.atm(&a, &empty);
+        Assert.Equal("xy", Text(&a));
+        Module.atm(&empty, &a);
+        Assert.Equal("xy", Text(&empty));
+    }
+
+    [Fact]
+    public void AssignsAndReleasesByReferenceCount()
+    {
+        _bstr_t a, b;
+        fixed (byte* narrow = Encoding.ASCII.GetBytes("one\0"))
+        fixed (char* wide = "two")
+        {
+            Module.ata(&a, (sbyte*)narrow);
+            Module.ata(&b, (ushort*)wide);
+            Module.atl(&b, &a);
+            Assert.Equal("one", Text(&b));
+            Assert.Equal(2, RefCount(&a));
+            Module.atl(&b, (ushort*)wide);
+            Assert.Equal("two", Text(&b));
+            Assert.Equal(1, RefCount(&a));
+            Module.atl(&b, (sbyte*)narrow);
+            Assert.Equal("one", Text(&b));
+        }
+        Module.atb(&a);
+        Module.atk(&a);
+        Assert.Equal(0, *(int*)&a);
+        Module.atr(&b);
+        Assert.Equal(0, *(int*)&b);
+    }
+
+    [Fact]
+    public void CopiesAVariantHoldingABstr()
+    {
+        _variant_t src, dst;
+        fixed (char* wide = "xy")
+        {
+            *(ushort*)&src = 8;
+            *(int*)((byte*)&src + 8) = (int)Module.SysAllocString((ushort*)wide);
+        }
+        Module.atd(&dst, &src);
+        Assert.Equal(8, *(ushort*)&dst);
+        Assert.NotEqual(*(int*)((byte*)&src + 8), *(int*)((byte*)&dst + 8));
+        Assert.Equal("xy", new string((char*)*(uint*)((byte*)&dst + 8)));
+    }
+
+    [Fact]
+    public void RaisesOnlyNegativeHresults()
+    {
+        Module.asz(0);
+        Module.asz(1);
+        COMException error = Assert.Throws<COMException>(() => Module.asz(unchecked((int)0x8007000E)));
+        Assert.Equal(unchecked((int)0x8007000E), error.ErrorCode);
+    }
+
+    [Fact]
+    public void ComparesGuidsByteForByte()
+    {
+        Guid one = Guid.NewGuid();
+        Guid same = one;
+        Guid other = one;
+        ((byte*)&other)[15] ^= 1;
+        Assert.Equal(1, Module.ath((_GUID*)&one, (_GUID*)&same));
+        Assert.Equal(0, Module.ath((_GUID*)&one, (_GUID*)&other));
+    }
+}
