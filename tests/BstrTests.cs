@@ -71,9 +71,11 @@ public unsafe class BstrTests
             Module.atl(&b, (sbyte*)narrow);
             Assert.Equal("one", Text(&b));
         }
+        uint block = *(uint*)&a;
         Module.atb(&a);
         Module.atk(&a);
         Assert.Equal(0, *(int*)&a);
+        Assert.Equal(1, *(int*)(block + 8));
         Module.atr(&b);
         Assert.Equal(0, *(int*)&b);
     }
