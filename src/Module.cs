@@ -361,7 +361,8 @@ unsafe partial class Module
             }
             while ((i < count));
         }
-        *pHexStr = unchecked((sbyte)0);
+        pBytes[i] = unchecked((sbyte)0);
+        // The returned count excludes the terminator; pBytes needs len/2+1 bytes.
         return count;
     }
     #endregion

@@ -66,12 +66,17 @@ public unsafe class TextTests
             Assert.Equal(6, Module.ConvertBytesToHexStr((sbyte*)src, 3, hex));
         }
         Assert.Equal("3C0AFF", Narrow(hex));
-        fixed (byte* src = Encoding.ASCII.GetBytes("7fA0b\0"))
+        byte[] input = Encoding.ASCII.GetBytes("7fA0b\0");
+        bytes[2] = 1;
+        fixed (byte* src = input)
         {
             Assert.Equal(2, Module.ConvertHexStrToBytes((sbyte*)src, 5, bytes));
         }
         Assert.Equal(0x7F, (byte)bytes[0]);
         Assert.Equal(0xA0, (byte)bytes[1]);
+        // The output is ended after the last byte; the caller's hex string stays as it was.
+        Assert.Equal(0, bytes[2]);
+        Assert.Equal("7fA0b\0", Encoding.ASCII.GetString(input));
         Assert.Equal(11, Module.getDecimalValForHexChar('b'));
         Assert.Equal(7, Module.getDecimalValForHexChar('7'));
     }
