@@ -1069,20 +1069,28 @@ unsafe partial class Module
         // Each line of the page is printed with a 1-based line number; the method always returns 1
         // regardless of the content.
         sr = new System.IO.StreamReader(webReq.GetResponse().GetResponseStream());
-        strLine = "";
-        cnt = 0;
-        if (!(((String)(strLine)) == null))
+        try
         {
-            while (true)
+            strLine = "";
+            cnt = 0;
+            if (!(((String)(strLine)) == null))
             {
-                cnt = cnt + 1;
-                strLine = ((String)(sr.ReadLine()));
-                if (((String)(strLine)) == null)
+                while (true)
                 {
-                    break;
+                    cnt = cnt + 1;
+                    strLine = ((String)(sr.ReadLine()));
+                    if (((String)(strLine)) == null)
+                    {
+                        break;
+                    }
+                    System.Console.WriteLine("{0}:{1}", (Object)cnt, (Object)strLine);
                 }
-                System.Console.WriteLine("{0}:{1}", (Object)cnt, (Object)strLine);
             }
+        }
+        finally
+        {
+            // Closing the reader closes the response stream and frees the connection.
+            sr.Close();
         }
         return (1);
     }
