@@ -578,7 +578,7 @@ unsafe partial class Module
             {
                 *(int*)((byte*)data + 4) = 0;
                 *(int*)((byte*)data + 8) = 1;
-                *(int*)(data) = (int)(Module.axa(s));
+                *(int*)(data) = (int)(Module.ConvertStringToBSTR(s));
                 result = data;
             }
             else
@@ -719,7 +719,7 @@ unsafe partial class Module
             {
                 *(int*)((byte*)data + 4) = 0;
                 *(int*)((byte*)data + 8) = 1;
-                *(int*)(data) = (int)(Module.axa(s));
+                *(int*)(data) = (int)(Module.ConvertStringToBSTR(s));
                 result = data;
             }
             else
@@ -1110,7 +1110,7 @@ unsafe partial class Module
         // the same buffer until the block is freed.
         if ((*(int*)((byte*)s + 4) == 0))
         {
-            *(int*)((byte*)s + 4) = (int)(Module.axb(*(ushort**)(s + 0)));
+            *(int*)((byte*)s + 4) = (int)(Module.ConvertBSTRToString(*(ushort**)(s + 0)));
         }
         return (sbyte*)(*(int*)((byte*)s + 4));
     }

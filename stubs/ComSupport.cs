@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 // ANSI code page, and the error call that raises a failed HRESULT.
 unsafe partial class Module
 {
-    public static ushort* axa(sbyte* s)
+    public static ushort* ConvertStringToBSTR(sbyte* s)
     {
         if (s == null)
         {
@@ -16,7 +16,7 @@ unsafe partial class Module
         }
     }
 
-    public static sbyte* axb(ushort* s)
+    public static sbyte* ConvertBSTRToString(ushort* s)
     {
         if (s == null)
         {
