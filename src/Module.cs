@@ -17,22 +17,22 @@ unsafe partial class Module
 
     #region Function __stdcall
     [System.Runtime.CompilerServices.SpecialName]
-    public static unsafe _bstr_t* ata(_bstr_t* @as, _bstr_t* s)
+    public static unsafe _bstr_t* InitBstr(_bstr_t* target, _bstr_t* s)
     {
         int data;
         data = *(int*)(s + 0);
-        *(int*)(@as + 0) = data;
+        *(int*)(target) = data;
         if ((data != 0))
         {
             // The reference count lives at offset 8 of the data block.
             Module.InterlockedIncrement((int*)(unchecked((int)((int)((uint)data + 8u)))));
         }
-        return @as;
+        return target;
     }
     #endregion
 
     #region Function __stdcall
-    public static unsafe void atb(_bstr_t* s)
+    public static unsafe void AddRefBstr(_bstr_t* s)
     {
         uint data;
         data = (uint)(*(int*)(s + 0));
@@ -44,7 +44,7 @@ unsafe partial class Module
     #endregion
 
     #region Function __stdcall
-    public static unsafe uint atc(_bstr_t.Data_t* s)
+    public static unsafe uint AddRefBstrData(_bstr_t.Data_t* s)
     {
         _bstr_t.Data_t* refCount;
         refCount = (_bstr_t.Data_t*)((byte*)s + 8);
@@ -55,7 +55,7 @@ unsafe partial class Module
 
     #region Function __stdcall
     [System.Runtime.CompilerServices.SpecialName]
-    public static unsafe _variant_t* atd(_variant_t* s, _variant_t* varSrc)
+    public static unsafe _variant_t* InitVariant(_variant_t* s, _variant_t* varSrc)
     {
         // The destination must be initialized before VariantCopy, which clears the destination
         // first.
@@ -565,7 +565,7 @@ unsafe partial class Module
 
     #region Function __stdcall
     [System.Runtime.CompilerServices.SpecialName]
-    public static unsafe _bstr_t* ata(_bstr_t* @as, sbyte* s)
+    public static unsafe _bstr_t* InitBstr(_bstr_t* target, sbyte* s)
     {
         _bstr_t.Data_t* data;
         _bstr_t.Data_t* result;
@@ -596,19 +596,19 @@ unsafe partial class Module
                 Module.delete((void*)(data));
             }
         }
-        *(int*)(@as) = (int)(result);
+        *(int*)(target) = (int)(result);
         if ((result == null))
         {
             // A failed allocation leaves the target holding null and raises E_OUTOFMEMORY.
             Module._com_issue_error(unchecked((int)(-2147024882)));
         }
-        return @as;
+        return target;
     }
     #endregion
 
     #region Function __stdcall
     [System.Runtime.CompilerServices.SpecialName]
-    public static unsafe _bstr_t* ata(_bstr_t* @as, ushort* s)
+    public static unsafe _bstr_t* InitBstr(_bstr_t* target, ushort* s)
     {
         _bstr_t.Data_t* data;
         int wideStr;
@@ -644,23 +644,23 @@ unsafe partial class Module
                 Module.delete((void*)(data));
             }
         }
-        *(int*)(@as) = (int)(result);
+        *(int*)(target) = (int)(result);
         if ((result == null))
         {
             Module._com_issue_error(unchecked((int)(-2147024882)));
         }
-        return @as;
+        return target;
     }
     #endregion
 
     #region Function __stdcall
-    public static unsafe void atk(_bstr_t* s)
+    public static unsafe void DestroyBstr(_bstr_t* s)
     {
         uint data;
         data = (uint)(*(int*)(s + 0));
         if ((data != 0))
         {
-            Module.att((_bstr_t.Data_t*)(data));
+            Module.ReleaseBstrData((_bstr_t.Data_t*)(data));
             *(int*)(s + 0) = 0;
         }
     }
@@ -668,48 +668,48 @@ unsafe partial class Module
 
     #region Function __stdcall
     [System.Runtime.CompilerServices.SpecialName]
-    public static unsafe _bstr_t* atl(_bstr_t* @as, _bstr_t* s)
+    public static unsafe _bstr_t* AssignBstr(_bstr_t* target, _bstr_t* s)
     {
         // Self-assignment is skipped, since releasing first could free the block that is about to
         // be re-shared.
-        if ((@as != s))
+        if ((target != s))
         {
             int newData;
             uint oldData;
-            oldData = (uint)(*(int*)(@as + 0));
+            oldData = (uint)(*(int*)(target));
             if ((oldData != 0))
             {
                 // The old block is released before the new one is taken, so the target never holds
                 // two references at once.
-                Module.att((_bstr_t.Data_t*)(oldData));
-                *(int*)(@as + 0) = 0;
+                Module.ReleaseBstrData((_bstr_t.Data_t*)(oldData));
+                *(int*)(target) = 0;
             }
             newData = *(int*)(s + 0);
-            *(int*)(@as + 0) = newData;
+            *(int*)(target) = newData;
             if ((newData != 0))
             {
                 // The new block gains a reference because the target and source now share it.
                 Module.InterlockedIncrement((int*)(unchecked((int)((int)((uint)newData + 8u)))));
             }
         }
-        return @as;
+        return target;
     }
     #endregion
 
     #region Function __stdcall
     [System.Runtime.CompilerServices.SpecialName]
-    public static unsafe _bstr_t* atl(_bstr_t* @as, sbyte* s)
+    public static unsafe _bstr_t* AssignBstr(_bstr_t* target, sbyte* s)
     {
         _bstr_t.Data_t* data;
         _bstr_t.Data_t* result;
         uint oldData;
-        oldData = (uint)(*(int*)(@as + 0));
+        oldData = (uint)(*(int*)(target));
         // The old contents are released before allocating, so a failed allocation below leaves the
         // target null, not stale.
         if ((oldData != 0))
         {
-            Module.att((_bstr_t.Data_t*)(oldData));
-            *(int*)(@as + 0) = 0;
+            Module.ReleaseBstrData((_bstr_t.Data_t*)(oldData));
+            *(int*)(target) = 0;
         }
         data = (_bstr_t.Data_t*)(Module.@new(12u));
         bool done = false;
@@ -735,28 +735,28 @@ unsafe partial class Module
                 Module.delete((void*)(data));
             }
         }
-        *(int*)(@as + 0) = (int)(result);
+        *(int*)(target) = (int)(result);
         if ((result == null))
         {
             Module._com_issue_error(unchecked((int)(-2147024882)));
         }
-        return @as;
+        return target;
     }
     #endregion
 
     #region Function __stdcall
     [System.Runtime.CompilerServices.SpecialName]
-    public static unsafe _bstr_t* atl(_bstr_t* @as, ushort* s)
+    public static unsafe _bstr_t* AssignBstr(_bstr_t* target, ushort* s)
     {
         _bstr_t.Data_t* data;
         _bstr_t.Data_t* result;
         uint oldData;
         int wideStr;
-        oldData = (uint)(*(int*)(@as + 0));
+        oldData = (uint)(*(int*)(target));
         if ((oldData != 0))
         {
-            Module.att((_bstr_t.Data_t*)(oldData));
-            *(int*)(@as + 0) = 0;
+            Module.ReleaseBstrData((_bstr_t.Data_t*)(oldData));
+            *(int*)(target) = 0;
         }
         data = (_bstr_t.Data_t*)(Module.@new(12u));
         bool done = false;
@@ -787,17 +787,17 @@ unsafe partial class Module
                 Module.delete((void*)(data));
             }
         }
-        *(int*)(@as + 0) = (int)(result);
+        *(int*)(target) = (int)(result);
         if ((result == null))
         {
             Module._com_issue_error(unchecked((int)(-2147024882)));
         }
-        return @as;
+        return target;
     }
     #endregion
 
     #region Function __stdcall
-    public static unsafe _bstr_t* atm(_bstr_t* @as, _bstr_t* s)
+    public static unsafe _bstr_t* AppendBstr(_bstr_t* target, _bstr_t* s)
     {
         _bstr_t.Data_t* result;
         _bstr_t.Data_t* data;
@@ -809,7 +809,7 @@ unsafe partial class Module
             {
                 // Builds the combined text of both operands into a new block before touching the
                 // target, so the target's old data stays valid as an input.
-                result = Module.ats((_bstr_t.Data_t*)(data), (_bstr_t*)(@as), (_bstr_t*)(s));
+                result = Module.InitBstrData(data, target, s);
             }
             else
             {
@@ -832,26 +832,26 @@ unsafe partial class Module
         else
         {
             uint oldData;
-            oldData = (uint)(*(int*)(@as + 0));
+            oldData = (uint)(*(int*)(target));
             if ((oldData != 0))
             {
-                Module.att((_bstr_t.Data_t*)(oldData));
-                *(int*)(@as + 0) = 0;
+                Module.ReleaseBstrData((_bstr_t.Data_t*)(oldData));
+                *(int*)(target) = 0;
             }
-            *(int*)(@as + 0) = (int)(result);
+            *(int*)(target) = (int)(result);
         }
-        return @as;
+        return target;
     }
     #endregion
 
     #region Function __stdcall
-    public static unsafe void atr(_bstr_t* s)
+    public static unsafe void FreeBstr(_bstr_t* s)
     {
         uint data;
         data = (uint)(*(int*)(s + 0));
         if ((data != 0))
         {
-            Module.att((_bstr_t.Data_t*)(data));
+            Module.ReleaseBstrData((_bstr_t.Data_t*)(data));
             *(int*)(s + 0) = 0;
         }
     }
@@ -859,24 +859,24 @@ unsafe partial class Module
 
     #region Function __stdcall
     [System.Runtime.CompilerServices.SpecialName]
-    public static unsafe _bstr_t.Data_t* ats(_bstr_t.Data_t* @as, ushort* s)
+    public static unsafe _bstr_t.Data_t* InitBstrData(_bstr_t.Data_t* block, ushort* s)
     {
         int wideStr;
-        *(int*)((byte*)@as + 4) = 0;
-        *(int*)((byte*)@as + 8) = 1;
+        *(int*)((byte*)block + 4) = 0;
+        *(int*)((byte*)block + 8) = 1;
         wideStr = (int)(Module.SysAllocString(s));
-        *(int*)(@as) = wideStr;
+        *(int*)(block) = wideStr;
         if (((wideStr == 0) && (s != null)))
         {
             Module._com_issue_error(unchecked((int)(-2147024882)));
         }
-        return @as;
+        return block;
     }
     #endregion
 
     #region Function __stdcall
     [System.Runtime.CompilerServices.SpecialName]
-    public static unsafe _bstr_t.Data_t* ats(_bstr_t.Data_t* @as, _bstr_t* s1, _bstr_t* s2)
+    public static unsafe _bstr_t.Data_t* InitBstrData(_bstr_t.Data_t* block, _bstr_t* s1, _bstr_t* s2)
     {
         uint data1;
         uint data2;
@@ -887,7 +887,7 @@ unsafe partial class Module
         text = ((data1 != 0) ? new string((char*)(*(uint*)(data1))) : "") + ((data2 != 0) ? new string((char*)(*(uint*)(data2))) : "");
         fixed (char* str = text)
         {
-            return Module.ats(@as, (ushort*)(str));
+            return Module.InitBstrData(block, (ushort*)(str));
         }
     }
     #endregion
@@ -897,7 +897,7 @@ unsafe partial class Module
     /// Drops one reference to the shared string data; at zero it frees the wide string, the cached
     /// narrow copy and the block itself, and returns the new count.
     /// </summary>
-    public static unsafe uint att(_bstr_t.Data_t* s)
+    public static unsafe uint ReleaseBstrData(_bstr_t.Data_t* s)
     {
         uint narrowStr;
         uint wideStr;
@@ -928,7 +928,7 @@ unsafe partial class Module
     #endregion
 
     #region Function __stdcall
-    public static unsafe void* atu(_bstr_t.Data_t* s, uint @as)
+    public static unsafe void* DeleteBstrData(_bstr_t.Data_t* s, uint flags)
     {
         uint narrowStr;
         uint wideStr;
@@ -944,7 +944,7 @@ unsafe partial class Module
         }
         // Bit 0 of the flags decides whether the block itself is deleted after its strings are
         // freed.
-        if ((((@as & 1) != 0)))
+        if ((((flags & 1) != 0)))
         {
             Module.delete((void*)(s));
         }
@@ -953,21 +953,21 @@ unsafe partial class Module
     #endregion
 
     #region Function __stdcall
-    public static unsafe ushort** atv(_bstr_t.Data_t* s)
+    public static unsafe ushort** GetBstrDataWideString(_bstr_t.Data_t* s)
     {
         return (ushort**)(s);
     }
     #endregion
 
     #region Function __stdcall
-    public static unsafe void* atw(uint sz)
+    public static unsafe void* AllocateBstrData(uint sz)
     {
         return Module.@new(sz);
     }
     #endregion
 
     #region Function __stdcall
-    public static unsafe void atx(_bstr_t.Data_t* s)
+    public static unsafe void FreeBstrData(_bstr_t.Data_t* s)
     {
         uint narrowStr;
         uint wideStr;
@@ -985,7 +985,7 @@ unsafe partial class Module
     #endregion
 
     #region Function __stdcall
-    public static unsafe void aty(_bstr_t.Data_t* s)
+    public static unsafe void DestroyBstrData(_bstr_t.Data_t* s)
     {
         uint narrowStr;
         uint wideStr;
@@ -1104,7 +1104,7 @@ unsafe partial class Module
     #endregion
 
     #region Function __stdcall
-    public static unsafe sbyte* aua(_bstr_t.Data_t* s)
+    public static unsafe sbyte* GetBstrDataString(_bstr_t.Data_t* s)
     {
         // The narrow copy is created on first request and cached in the block; later calls return
         // the same buffer until the block is freed.

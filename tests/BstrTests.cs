@@ -22,20 +22,20 @@ public unsafe class BstrTests
         fixed (byte* narrow = Encoding.ASCII.GetBytes("ab\0"))
         fixed (char* wide = "cd")
         {
-            Module.ata(&a, (sbyte*)narrow);
-            Module.ata(&b, (ushort*)wide);
+            Module.InitBstr(&a, (sbyte*)narrow);
+            Module.InitBstr(&b, (ushort*)wide);
         }
-        Module.ata(&c, &a);
+        Module.InitBstr(&c, &a);
         Assert.Equal(*(int*)&a, *(int*)&c);
         Assert.Equal(2, RefCount(&a));
 
-        Module.atm(&c, &b);
+        Module.AppendBstr(&c, &b);
         Assert.Equal("abcd", Text(&c));
         Assert.Equal("ab", Text(&a));
         Assert.Equal(1, RefCount(&a));
-        sbyte* copy = Module.aua((_bstr_t.Data_t*)*(uint*)&c);
+        sbyte* copy = Module.GetBstrDataString((_bstr_t.Data_t*)*(uint*)&c);
         Assert.Equal("abcd", new string(copy));
-        Assert.True(copy == Module.aua((_bstr_t.Data_t*)*(uint*)&c));
+        Assert.True(copy == Module.GetBstrDataString((_bstr_t.Data_t*)*(uint*)&c));
     }
 
     [Fact]
@@ -45,11 +45,11 @@ public unsafe class BstrTests
         *(int*)&empty = 0;
         fixed (char* wide = "xy")
         {
-            Module.ata(&a, (ushort*)wide);
+            Module.InitBstr(&a, (ushort*)wide);
         }
-        Module.atm(&a, &empty);
+        Module.AppendBstr(&a, &empty);
         Assert.Equal("xy", Text(&a));
-        Module.atm(&empty, &a);
+        Module.AppendBstr(&empty, &a);
         Assert.Equal("xy", Text(&empty));
     }
 
@@ -60,23 +60,23 @@ public unsafe class BstrTests
         fixed (byte* narrow = Encoding.ASCII.GetBytes("one\0"))
         fixed (char* wide = "two")
         {
-            Module.ata(&a, (sbyte*)narrow);
-            Module.ata(&b, (ushort*)wide);
-            Module.atl(&b, &a);
+            Module.InitBstr(&a, (sbyte*)narrow);
+            Module.InitBstr(&b, (ushort*)wide);
+            Module.AssignBstr(&b, &a);
             Assert.Equal("one", Text(&b));
             Assert.Equal(2, RefCount(&a));
-            Module.atl(&b, (ushort*)wide);
+            Module.AssignBstr(&b, (ushort*)wide);
             Assert.Equal("two", Text(&b));
             Assert.Equal(1, RefCount(&a));
-            Module.atl(&b, (sbyte*)narrow);
+            Module.AssignBstr(&b, (sbyte*)narrow);
             Assert.Equal("one", Text(&b));
         }
         uint block = *(uint*)&a;
-        Module.atb(&a);
-        Module.atk(&a);
+        Module.AddRefBstr(&a);
+        Module.DestroyBstr(&a);
         Assert.Equal(0, *(int*)&a);
         Assert.Equal(1, *(int*)(block + 8));
-        Module.atr(&b);
+        Module.FreeBstr(&b);
         Assert.Equal(0, *(int*)&b);
     }
 
@@ -89,7 +89,7 @@ public unsafe class BstrTests
             *(ushort*)&src = 8;
             *(int*)((byte*)&src + 8) = (int)Module.SysAllocString((ushort*)wide);
         }
-        Module.atd(&dst, &src);
+        Module.InitVariant(&dst, &src);
         Assert.Equal(8, *(ushort*)&dst);
         Assert.NotEqual(*(int*)((byte*)&src + 8), *(int*)((byte*)&dst + 8));
         Assert.Equal("xy", new string((char*)*(uint*)((byte*)&dst + 8)));
