@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 unsafe partial class Module
 {
     #region Function __stdcall
-    public static void asz(int hr)
+    public static void CheckError(int hr)
     {
         // Any negative HRESULT is treated as failure; zero and positive success codes pass
         // through.
@@ -128,7 +128,7 @@ unsafe partial class Module
     #endregion
 
     #region Function __stdcall
-    public static unsafe int ath(_GUID* guidOne, _GUID* guidOther)
+    public static unsafe int IsEqualGUID(_GUID* guidOne, _GUID* guidOther)
     {
         // Returns 1 when all 16 bytes match and 0 otherwise, so byte order of the GUID fields does
         // not matter.
@@ -138,7 +138,7 @@ unsafe partial class Module
 
     #region Function __stdcall
     [System.Runtime.CompilerServices.SpecialName]
-    public static unsafe ISecurityInformation* ati(ISecurityInformation* s)
+    public static unsafe ISecurityInformation* AsISecurityInformation(ISecurityInformation* s)
     {
         return s;
     }
@@ -146,7 +146,7 @@ unsafe partial class Module
 
     #region Function __stdcall
     [System.Runtime.CompilerServices.SpecialName]
-    public static unsafe IUnknown* atj(IUnknown* s)
+    public static unsafe IUnknown* AsIUnknown(IUnknown* s)
     {
         return s;
     }
@@ -1121,7 +1121,7 @@ unsafe partial class Module
     /// Computes the Internet one's-complement checksum over size bytes of buffer; a size of 0 or 1
     /// skips the word loop.
     /// </summary>
-    public static unsafe ushort auc(ushort* buffer, int size)
+    public static unsafe ushort IcmpChecksum(ushort* buffer, int size)
     {
         uint sum;
         sum = 0u;
@@ -1157,7 +1157,7 @@ unsafe partial class Module
 
     #region Function __stdcall
     [return: MarshalAs(UnmanagedType.U1)]
-    public static unsafe bool aud(sbyte* data, int nbytes, sockaddr_in* addr)
+    public static unsafe bool IsOwnEchoReply(sbyte* data, int nbytes, sockaddr_in* addr)
     {
         unchecked
         {
@@ -1186,7 +1186,7 @@ unsafe partial class Module
     #endregion
 
     #region Function __stdcall
-    public static unsafe void auj(SPLASH* s)
+    public static unsafe void HideSplash(SPLASH* s)
     {
         // The window handle sits at offset 16 of the splash record; 0 hides the window.
         Module.ShowWindow((HWND__*)(*(int*)((byte*)s + 16)), 0);

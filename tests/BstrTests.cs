@@ -98,9 +98,9 @@ public unsafe class BstrTests
     [Fact]
     public void RaisesOnlyNegativeHresults()
     {
-        Module.asz(0);
-        Module.asz(1);
-        COMException error = Assert.Throws<COMException>(() => Module.asz(unchecked((int)0x8007000E)));
+        Module.CheckError(0);
+        Module.CheckError(1);
+        COMException error = Assert.Throws<COMException>(() => Module.CheckError(unchecked((int)0x8007000E)));
         Assert.Equal(unchecked((int)0x8007000E), error.ErrorCode);
     }
 
@@ -111,7 +111,7 @@ public unsafe class BstrTests
         Guid same = one;
         Guid other = one;
         ((byte*)&other)[15] ^= 1;
-        Assert.Equal(1, Module.ath((_GUID*)&one, (_GUID*)&same));
-        Assert.Equal(0, Module.ath((_GUID*)&one, (_GUID*)&other));
+        Assert.Equal(1, Module.IsEqualGUID((_GUID*)&one, (_GUID*)&same));
+        Assert.Equal(0, Module.IsEqualGUID((_GUID*)&one, (_GUID*)&other));
     }
 }

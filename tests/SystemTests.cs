@@ -16,11 +16,11 @@ public unsafe class SystemTests
         fixed (byte* p = header)
         fixed (byte* q = odd)
         {
-            ushort sum = Module.auc((ushort*)p, 8);
+            ushort sum = Module.IcmpChecksum((ushort*)p, 8);
             Assert.Equal(0xCAE5, sum);
             *(ushort*)(p + 2) = sum;
-            Assert.Equal(0, Module.auc((ushort*)p, 8));
-            Assert.Equal(0xFDFB, Module.auc((ushort*)q, 3));
+            Assert.Equal(0, Module.IcmpChecksum((ushort*)p, 8));
+            Assert.Equal(0xFDFB, Module.IcmpChecksum((ushort*)q, 3));
         }
     }
 
@@ -32,7 +32,7 @@ public unsafe class SystemTests
         BitConverter.GetBytes((ushort)System.Diagnostics.Process.GetCurrentProcess().Id).CopyTo(packet, 24);
         fixed (byte* p = packet)
         {
-            return Module.aud((sbyte*)p, nbytes, null);
+            return Module.IsOwnEchoReply((sbyte*)p, nbytes, null);
         }
     }
 
@@ -53,7 +53,7 @@ public unsafe class SystemTests
             SPLASH splash;
             *(int*)((byte*)&splash + 4) = 7;
             *(int*)((byte*)&splash + 16) = (int)form.Handle;
-            Module.auj(&splash);
+            Module.HideSplash(&splash);
             Assert.False(form.Visible);
             Assert.Equal(0, *(int*)((byte*)&splash + 4));
         }
