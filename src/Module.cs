@@ -25,7 +25,7 @@ unsafe partial class Module
         if ((data != 0))
         {
             // The reference count lives at offset 8 of the data block.
-            Module.InterlockedIncrement((int*)(unchecked((int)((int)((uint)data + 8u)))));
+            Module.InterlockedIncrement((int*)(data + 8));
         }
         return target;
     }
@@ -38,7 +38,7 @@ unsafe partial class Module
         data = (uint)(*(int*)(s + 0));
         if ((data != 0))
         {
-            Module.InterlockedIncrement((int*)(unchecked((int)(data + 8))));
+            Module.InterlockedIncrement((int*)(data + 8));
         }
     }
     #endregion
@@ -84,7 +84,7 @@ unsafe partial class Module
         void* result;
         sidLen = 68u;
         refLen = 260u;
-        if ((Module.LookupAccountNameW(null, domain, (void*)(domainSid), &sidLen, refDomain, &refLen, &use) == 0))
+        if ((Module.LookupAccountNameW(null, domain, domainSid, &sidLen, refDomain, &refLen, &use) == 0))
         {
             return null;
         }
@@ -123,7 +123,7 @@ unsafe partial class Module
         {
             return false;
         }
-        return Module.MemberOfGroup((void*)(data));
+        return Module.MemberOfGroup(data);
     }
     #endregion
 
@@ -132,7 +132,7 @@ unsafe partial class Module
     {
         // Returns 1 when all 16 bytes match and 0 otherwise, so byte order of the GUID fields does
         // not matter.
-        return ((Module.memcmp((void*)(guidOne), (void*)(guidOther), 16u) == 0) ? 1 : 0);
+        return ((Module.memcmp(guidOne, guidOther, 16u) == 0) ? 1 : 0);
     }
     #endregion
 
@@ -243,7 +243,7 @@ unsafe partial class Module
         {
             do
             {
-                *dst = ((sbyte)(unchecked((sbyte)ch)));
+                *dst = unchecked((sbyte)ch);
                 src = src + 1;
                 dst = dst + 1;
                 ch = *src;
@@ -260,10 +260,10 @@ unsafe partial class Module
     {
         int upper;
         int value;
-        upper = Module.toupper((int)(hexChar));
+        upper = Module.toupper(hexChar);
         // 48 is '0'; any non-digit is assumed to be A-F, where subtracting 55 maps 'A' to 10.
         // Other characters give meaningless values.
-        if ((0 != Module.isdigit((int)(upper))))
+        if ((0 != Module.isdigit(upper)))
         {
             value = upper - 48;
         }
@@ -293,21 +293,21 @@ unsafe partial class Module
                 nibble = ((byte)(value >> 4));
                 if ((nibble < 10u))
                 {
-                    *dst = ((sbyte)(unchecked((sbyte)(nibble + 48u))));
+                    *dst = unchecked((sbyte)(nibble + 48u));
                 }
                 else
                 {
-                    *dst = ((sbyte)(unchecked((sbyte)(nibble + 55u))));
+                    *dst = unchecked((sbyte)(nibble + 55u));
                 }
                 nibble = ((byte)(value & 15u));
                 dst = dst + 1;
                 if ((nibble < 10u))
                 {
-                    *dst = ((sbyte)(unchecked((sbyte)(nibble + 48u))));
+                    *dst = unchecked((sbyte)(nibble + 48u));
                 }
                 else
                 {
-                    *dst = ((sbyte)(unchecked((sbyte)(nibble + 55u))));
+                    *dst = unchecked((sbyte)(nibble + 55u));
                 }
                 dst = dst + 1;
                 i = i + 1;
@@ -334,8 +334,8 @@ unsafe partial class Module
         {
             do
             {
-                ch = Module.toupper((int)(pHexStr[i * 2]));
-                if ((0 != Module.isdigit((int)(ch))))
+                ch = Module.toupper(pHexStr[i * 2]);
+                if ((0 != Module.isdigit(ch)))
                 {
                     high = ch - 48;
                 }
@@ -343,8 +343,8 @@ unsafe partial class Module
                 {
                     high = ch - 55;
                 }
-                ch = Module.toupper((int)(pHexStr[i * 2 + 1]));
-                if ((0 != Module.isdigit((int)(ch))))
+                ch = Module.toupper(pHexStr[i * 2 + 1]);
+                if ((0 != Module.isdigit(ch)))
                 {
                     ch = ch - 48;
                 }
@@ -437,7 +437,7 @@ unsafe partial class Module
                 }
                 else
                 {
-                    if (((int)ch) != 34)
+                    if (ch != 34)
                     {
                         if (!inField)
                         {
@@ -453,7 +453,7 @@ unsafe partial class Module
                         srcPtr = srcPtr + 1;
                         ch = srcPtr[0];
                         // Inside quotes, delimiters are kept as text until the closing quote.
-                        while ((((int)ch) != 34))
+                        while ((ch != 34))
                         {
                             if ((ch == 0))
                             {
@@ -500,7 +500,7 @@ unsafe partial class Module
         int byteLen;
         // The byte length is twice the character count and excludes the terminator.
         byteLen = ((int)Module.wcslen(txt)) << 1;
-        Module.EncryptBytes(pPwd, (void*)(txt), byteLen, (void*)(pEncTxt), lenEncTxt);
+        Module.EncryptBytes(pPwd, txt, byteLen, pEncTxt, lenEncTxt);
     }
     #endregion
 
@@ -689,7 +689,7 @@ unsafe partial class Module
             if ((newData != 0))
             {
                 // The new block gains a reference because the target and source now share it.
-                Module.InterlockedIncrement((int*)(unchecked((int)((int)((uint)newData + 8u)))));
+                Module.InterlockedIncrement((int*)(newData + 8));
             }
         }
         return target;
@@ -1020,10 +1020,10 @@ unsafe partial class Module
                 pair = ((String)(enumerator.Current));
                 // Matches anywhere in the pair, not just the key part; the last matching pair
                 // wins, and null is returned if none match.
-                keyPos = (int)(pair.IndexOf(keyName));
+                keyPos = pair.IndexOf(keyName);
                 if ((keyPos != -1))
                 {
-                    eqPos = (int)(pair.IndexOf('='));
+                    eqPos = pair.IndexOf('=');
                     valueStart = eqPos + 1;
                     value = pair.Substring(valueStart);
                 }
@@ -1039,9 +1039,9 @@ unsafe partial class Module
     {
         int length;
         int i;
-        length = (int)(src.Length);
+        length = src.Length;
         char[] chars;
-        chars = (char[])(src.ToCharArray());
+        chars = src.ToCharArray();
         i = 0;
         if ((i < length))
         {
@@ -1065,7 +1065,7 @@ unsafe partial class Module
         string strLine;
         System.IO.StreamReader sr;
         webReq = System.Net.WebRequest.Create("http://www.seldaTec.example");
-        webReq.Proxy = (System.Net.IWebProxy)(System.Net.WebProxy.GetDefaultProxy());
+        webReq.Proxy = System.Net.WebProxy.GetDefaultProxy();
         // Each line of the page is printed with a 1-based line number; the method always returns 1
         // regardless of the content.
         sr = new System.IO.StreamReader(webReq.GetResponse().GetResponseStream());
@@ -1073,17 +1073,17 @@ unsafe partial class Module
         {
             strLine = "";
             cnt = 0;
-            if (!(((String)(strLine)) == null))
+            if (!(strLine == null))
             {
                 while (true)
                 {
                     cnt = cnt + 1;
-                    strLine = ((String)(sr.ReadLine()));
-                    if (((String)(strLine)) == null)
+                    strLine = sr.ReadLine();
+                    if (strLine == null)
                     {
                         break;
                     }
-                    System.Console.WriteLine("{0}:{1}", (Object)cnt, (Object)strLine);
+                    System.Console.WriteLine("{0}:{1}", cnt, strLine);
                 }
             }
         }
@@ -1191,7 +1191,7 @@ unsafe partial class Module
         // The window handle sits at offset 16 of the splash record; 0 hides the window.
         Module.ShowWindow((HWND__*)(*(int*)((byte*)s + 16)), 0);
         // The field at offset 4 is cleared after hiding.
-        unchecked{*(int*)((byte*)s + 4) = (int)0;}
+        *(int*)((byte*)s + 4) = 0;
     }
     #endregion
 }
